@@ -372,7 +372,7 @@ namespace McdHost {
             DataColumn fileBlob = files.Columns.Add("fileblob", typeof(byte[]));
             DataSet response = new DataSet("Files");
             response.Tables.Add(files);
-            DataTable serverFiles = MercatorApi.Api.DirectoryContentSha1(header.Substring(10));
+            DataTable serverFiles = MercatorApi.Api.DirectoryContentSha1(header.Substring(21));
             serverFiles.CaseSensitive = false;
             request.Tables[0].CaseSensitive = false;
             foreach (DataRow row in serverFiles.Rows) {
@@ -525,7 +525,7 @@ namespace McdHost {
                 DataSet dataSet;
                 if (query.StartsWith("DIRECTORY-CONTENT-SHA1:")) {
                     dataSet = new DataSet("Files");
-                    dataSet.Tables.Add(MercatorApi.Api.DirectoryContentSha1(query.Substring(21)));
+                    dataSet.Tables.Add(MercatorApi.Api.DirectoryContentSha1(query.Substring(23)));
                 }
                 else {
                     dataSet = MercatorApi.Api.Zselect(ServiceConfig.ConnectString, query);

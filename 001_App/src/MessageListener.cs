@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading;
+
+namespace App
+{
+    /// <summary>
+    /// Receiving end of McdHost's PipeNotifier: each connection to the named pipe carries one UTF-8
+    /// message, raised through MessageReceived on a background thread.
+    /// </summary>
+    internal class MessageListener
+    {
+        public event Action<string> MessageReceived;
+
+        /// <summary>
+        /// Starts listening on the named pipe, connection after connection.
+        /// </summary>
+        public void Send(string pipeName)
+        {
+            Thread thread = new Thread(() => Listen(pipeName));
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        void Listen(string pipeName)
+        {
+            while (true)
+            {
+                using (NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.In))
+                using (MemoryStream message = new MemoryStream())
+                {
+                    pipe.WaitForConnection();
+                    pipe.CopyTo(message);
+                    MessageReceived?.Invoke(Encoding.UTF8.GetString(message.ToArray()));
+                }
+            }
+        }
+    }
+}
