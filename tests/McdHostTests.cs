@@ -1,3 +1,4 @@
+extern alias app;
 using System;
 using System.Data;
 using System.IO;
@@ -5,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using McdHost;
+using McdServerService;
 using MercatorApi;
 using MercatorCryptorEngine;
 using Xunit;
@@ -203,6 +205,24 @@ namespace Tests
                 string reply = client.Call("CRY11", "tester", "exec", "DELETE FROM T");
                 Assert.Equal("KO=" + Api.LastError, reply);
                 Assert.NotEqual("KO=OK", reply);
+            }
+        }
+
+        [Fact]
+        public void RegisteredCallerGetsTheLogOnItsPipeUntilRemoved()
+        {
+            int caller = new Random().Next(1, int.MaxValue);
+            System.Threading.ManualResetEventSlim relayed = new System.Threading.ManualResetEventSlim();
+            app::App.MessageListener listener = new app::App.MessageListener();
+            listener.MessageReceived += line => { if (line.Contains("{relay CRY1")) relayed.Set(); };
+            listener.Send("Telegraph to native client #" + caller);
+            using (Client client = new Client(Start().Port))
+            {
+                Assert.Equal("", client.Call("CRY4", caller.ToString()));
+                Assert.Equal("TROLOLOHELLYEAH", client.Call("CRY1", "relay"));
+                Assert.True(relayed.Wait(10000));
+                Assert.Equal("", client.Call("CRY5", caller.ToString()));
+                Assert.False(ServiceConfig.Callers.ContainsKey((IntPtr)caller));
             }
         }
 

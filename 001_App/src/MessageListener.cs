@@ -26,15 +26,19 @@ namespace App
 
         void Listen(string pipeName)
         {
+            NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 2);
             while (true)
             {
-                using (NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.In))
+                pipe.WaitForConnection();
+                // The next instance waits before this one is read, so a sender never finds none.
+                NamedPipeServerStream next = new NamedPipeServerStream(pipeName, PipeDirection.In, 2);
+                using (pipe)
                 using (MemoryStream message = new MemoryStream())
                 {
-                    pipe.WaitForConnection();
                     pipe.CopyTo(message);
                     MessageReceived?.Invoke(Encoding.UTF8.GetString(message.ToArray()));
                 }
+                pipe = next;
             }
         }
     }
