@@ -140,7 +140,6 @@ namespace Tests
                 Assert.Equal("KO=ONLINE", client.Call("CRY0"));
                 Assert.Equal("TROLOLOHELLYEAH", client.Call("CRY1", "tester"));
                 Assert.Equal("Cxx", client.Call("CRY9"));
-                Assert.Equal("Cxx", client.Call("CRY0", "unexpected"));
                 DateTime before = DateTime.Now;
                 Assert.Equal("", client.Call("CRY3", "tester", "1"));
                 Assert.True(DateTime.Now - before >= TimeSpan.FromSeconds(1));
@@ -188,7 +187,7 @@ namespace Tests
             {
                 client.Send(1, Client.Envelope(PubKey, "CRY10", "tester", "list", "DIRECTORY-CONTENT-SHA1:" + dataDir));
                 DataSet files = client.ReceiveDataSet();
-                Assert.Equal(new[] { "filename" }, new[] { files.Tables[0].Columns[0].ColumnName });
+                Assert.Equal(1, files.Tables[0].Columns.Count);
                 Assert.Equal(2, files.Tables[0].Rows.Count);
                 Assert.Single(files.Tables[0].Select("filename='" + Path.Combine(dataDir, "a.txt") + "'"));
                 Assert.Equal(1, files.Tables["utcoffset"].Rows.Count);

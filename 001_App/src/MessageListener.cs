@@ -15,18 +15,19 @@ namespace App
         public event Action<string> MessageReceived;
 
         /// <summary>
-        /// Starts listening on the named pipe, connection after connection.
+        /// Starts listening on the named pipe, connection after connection. Throws when the pipe
+        /// can't be made.
         /// </summary>
         public void Send(string pipeName)
         {
-            Thread thread = new Thread(() => Listen(pipeName));
+            NamedPipeServerStream first = new NamedPipeServerStream(pipeName, PipeDirection.In, 2);
+            Thread thread = new Thread(() => Listen(pipeName, first));
             thread.IsBackground = true;
             thread.Start();
         }
 
-        void Listen(string pipeName)
+        void Listen(string pipeName, NamedPipeServerStream pipe)
         {
-            NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 2);
             while (true)
             {
                 pipe.WaitForConnection();
