@@ -178,36 +178,34 @@ namespace MercatorApi
 
         public static void TrimEndDataTable(DataTable table, bool trimStart = false, bool trimEnd = true)
         {
-            foreach (DataColumn column in table.Columns)
+            MapColumns<string>(table, value =>
             {
-                if (column.DataType != typeof(string) || column.ReadOnly)
-                {
-                    continue;
-                }
-                foreach (DataRow row in table.Rows)
-                {
-                    if (row[column] is string value)
-                    {
-                        value = trimStart ? value.TrimStart() : value;
-                        row[column] = trimEnd ? value.TrimEnd() : value;
-                    }
-                }
-            }
+                value = trimStart ? value.TrimStart() : value;
+                return trimEnd ? value.TrimEnd() : value;
+            });
         }
 
         public static void ApplyDateTimeOffsetToDataTable(DataTable table, TimeSpan offset)
         {
+            MapColumns<DateTime>(table, value => value.Add(offset));
+        }
+
+        /// <summary>
+        /// Replaces every non-null value of the table's writable columns of type T by map(value).
+        /// </summary>
+        static void MapColumns<T>(DataTable table, Func<T, T> map)
+        {
             foreach (DataColumn column in table.Columns)
             {
-                if (column.DataType != typeof(DateTime) || column.ReadOnly)
+                if (column.DataType != typeof(T) || column.ReadOnly)
                 {
                     continue;
                 }
                 foreach (DataRow row in table.Rows)
                 {
-                    if (row[column] is DateTime value)
+                    if (row[column] is T value)
                     {
-                        row[column] = value.Add(offset);
+                        row[column] = map(value);
                     }
                 }
             }

@@ -46,6 +46,11 @@ namespace Tests
             File.Delete(SettingsPath);
         }
 
+        int ServerPort
+        {
+            get { return ((IPEndPoint)server.LocalEndpoint).Port; }
+        }
+
         void WriteSettings(int port)
         {
             File.WriteAllText(SettingsPath, "[" + Strings.Get(2536) + "]\r\n" + Strings.Get(2569) + "=" + ShareCode + "\r\n" + Strings.Get(2594) + "=" + port + "\r\n");
@@ -97,9 +102,12 @@ namespace Tests
                 CryptorEngine.Decrypt(Encoding.UTF8.GetString(payload), false));
         }
 
-        static string Connected(int port)
+        /// <summary>
+        /// The line that LogForm shows for the text id about its server connection.
+        /// </summary>
+        static string ConnectionLine(int id, int port)
         {
-            return string.Format(Localizer.Translate(Strings.Get(735)), "127.0.0.1:" + port, Strings.Get(2536) + "Test");
+            return string.Format(Localizer.Translate(Strings.Get(id)), "127.0.0.1:" + port, Strings.Get(2536) + "Test");
         }
 
         [Fact]
@@ -121,13 +129,13 @@ namespace Tests
         [Fact]
         public void SignOnSendsTheHandleAndShowsTheConnection()
         {
-            int port = ((IPEndPoint)server.LocalEndpoint).Port;
+            int port = ServerPort;
             WriteSettings(port);
             Show();
             using (TcpClient client = server.AcceptTcpClient())
             {
                 AssertMessage(client.GetStream(), Strings.Get(2643), Handle);
-                Assert.StartsWith(Connected(port), Log);
+                Assert.StartsWith(ConnectionLine(735, port), Log);
             }
         }
 
@@ -137,7 +145,7 @@ namespace Tests
             int port = McdHostTests.FreePort();
             WriteSettings(port);
             Show();
-            string failure = string.Format(Localizer.Translate(Strings.Get(587)), "127.0.0.1:" + port, Strings.Get(2536) + "Test");
+            string failure = ConnectionLine(587, port);
             Assert.StartsWith(failure, Log);
             Assert.NotEqual(failure, Log);
         }
@@ -145,7 +153,7 @@ namespace Tests
         [Fact]
         public void MessagesOnThePipeAreShownTheLast100Kept()
         {
-            WriteSettings(((IPEndPoint)server.LocalEndpoint).Port);
+            WriteSettings(ServerPort);
             Show();
             for (int i = 0; i < 103; i++)
             {
@@ -162,7 +170,7 @@ namespace Tests
         [Fact]
         public void CloseSignsOffAndDisconnects()
         {
-            WriteSettings(((IPEndPoint)server.LocalEndpoint).Port);
+            WriteSettings(ServerPort);
             Show();
             using (TcpClient client = server.AcceptTcpClient())
             {

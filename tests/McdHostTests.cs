@@ -22,6 +22,7 @@ namespace Tests
     public class McdHostTests : IDisposable
     {
         internal const string PubKey = "test share code";
+        static readonly string KeyHash = Api.Xsha1("Mercator" + PubKey);
         static readonly string ExeDir = Api.JustPath(typeof(McdServerHost).Assembly.Location);
         static readonly string IniPath = Path.Combine(ExeDir, "McdHost.ini");
         readonly string dataDir = Path.Combine(Path.GetTempPath(), "McdHostTests-" + Guid.NewGuid().ToString("N"));
@@ -249,7 +250,7 @@ namespace Tests
             clientFiles.Rows.Remove(clientFiles.Select("filename like '%FileCabinet.xml'")[0]);
             using (Client client = new Client(Start().Port))
             {
-                client.SendDataSet(Request("<SEND-FILES-TO-SERVER" + dataDir, Api.Xsha1("Mercator" + PubKey), clientFiles));
+                client.SendDataSet(Request("<SEND-FILES-TO-SERVER" + dataDir, KeyHash, clientFiles));
                 DataTable sent = client.ReceiveDataSet().Tables[0];
                 Assert.Equal(2, sent.Rows.Count);
                 Assert.Equal("new", Encoding.UTF8.GetString((byte[])sent.Select("filename='" + changed + "'")[0]["fileblob"]));
@@ -267,12 +268,12 @@ namespace Tests
             files.Rows.Add(saved, Encoding.UTF8.GetBytes("saved"));
             using (Client client = new Client(Start().Port))
             {
-                client.SendDataSet(Request("<GET-SERVER-TABLE", Api.Xsha1("Mercator" + PubKey), files.Copy()));
+                client.SendDataSet(Request("<GET-SERVER-TABLE", KeyHash, files.Copy()));
                 Assert.Equal("OK", client.ReceiveDataSet().Tables["Status"].Rows[0][0]);
                 Assert.Equal("saved", File.ReadAllText(saved));
 
                 files.Rows.Add(Path.Combine(saved, "under a file.txt"), new byte[1]);
-                client.SendDataSet(Request("<GET-SERVER-TABLE", Api.Xsha1("Mercator" + PubKey), files));
+                client.SendDataSet(Request("<GET-SERVER-TABLE", KeyHash, files));
                 Assert.StartsWith("ERROR PUSHING FILE " + Path.Combine(saved, "under a file.txt"), (string)client.ReceiveDataSet().Tables["Status"].Rows[0][0]);
             }
         }
