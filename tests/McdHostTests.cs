@@ -201,7 +201,7 @@ namespace Tests
             using (Client client = new Client(Start().Port))
             {
                 client.Send(1, Client.Envelope(PubKey, "CRY10", "tester", "query", "SELECT 1"));
-                Assert.StartsWith("ERROR=", Encoding.UTF8.GetString(Api.DecompressBytesToBytes(client.Receive())));
+                Assert.StartsWith("ERROR=", Encoding.UTF8.GetString(client.Receive()));
                 string reply = client.Call("CRY11", "tester", "exec", "DELETE FROM T");
                 Assert.Equal("KO=" + Api.LastError, reply);
                 Assert.NotEqual("KO=OK", reply);
@@ -385,7 +385,9 @@ namespace Tests
         internal DataSet ReceiveDataSet()
         {
             DataSet dataSet = new DataSet();
-            dataSet.ReadXml(new MemoryStream(Api.DecompressBytesToBytes(Receive())));
+            byte[] xml = Api.DecompressBytesToBytes(Receive());
+            Assert.NotEqual(0, xml[xml.Length - 1]);
+            dataSet.ReadXml(new MemoryStream(xml));
             return dataSet;
         }
 

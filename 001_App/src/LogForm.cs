@@ -86,6 +86,7 @@ namespace App
             catch (Exception exp)
             {
                 // Null tells ClosingMainForm that there is no connection to sign off.
+                _ServerSocket.Dispose();
                 _ServerSocket = null;
 
                 m_TbDbg.Text = string.Format(Localizer.Translate(Strings.Get(587)),
@@ -216,6 +217,7 @@ namespace App
                 }
                 catch
                 {
+                    this._ServerSocket.Dispose();
                 }
             }
 

@@ -14,6 +14,7 @@ namespace McdHost {
         private MercatorClientServer.Server server;
         private TextWriter logWriter = null;
         private string logFileStamp = null;
+        private readonly object logLock = new object();
         internal bool stopOnError = true;
         public McdServerHost() {
             this.ServiceName = MercatorApi.Api.JustStem(System.Reflection.Assembly.GetExecutingAssembly().Location) + ServiceConfig.ServiceNameSuffix;
@@ -207,7 +208,7 @@ namespace McdHost {
                         }
                         else if (remoteMethod == "CRY10" && parameters.Count == 3) {
                             byte[] queryResult = QueryDataSet(parameters[0], parameters[1], parameters[2]);
-                            if (queryResult.Length < 3 || queryResult[0] != 'K' || queryResult[1] != 'O' || queryResult[2] != '=')
+                            if (queryResult.Length < 6 || queryResult[0] != 'E' || queryResult[1] != 'R' || queryResult[2] != 'R' || queryResult[3] != 'O' || queryResult[4] != 'R' || queryResult[5] != '=')
                                 replyProtocol = McdProtocolEnum.DataSet;
                             result = queryResult;
                         }
@@ -294,7 +295,7 @@ namespace McdHost {
             var stream = new System.IO.MemoryStream();
             try {
                 dataSet.WriteXml(stream, XmlWriteMode.WriteSchema);
-                SendReply(client, McdProtocolEnum.DataSet, stream.GetBuffer());
+                SendReply(client, McdProtocolEnum.DataSet, stream.ToArray());
             }
             finally {
                 if (stream != null)
@@ -354,17 +355,19 @@ namespace McdHost {
             string stamp ;
             DateTime now = DateTime.Now;
             stamp = now.ToString("yy-MM-dd-HH");
-            if (logFileStamp != stamp) {
-                if (logWriter != null) {
-                    logWriter.Close();
-                    logWriter.Dispose();
+            lock (logLock) {
+                if (logFileStamp != stamp) {
+                    if (logWriter != null) {
+                        logWriter.Close();
+                        logWriter.Dispose();
+                    }
+                    logWriter = TextWriter.Synchronized(System.IO.File.AppendText(logDirectory + 
+                        now.ToString("yy-MM-dd-HH") + ".log"));
+                    logFileStamp = stamp;
                 }
-                logWriter = TextWriter.Synchronized(System.IO.File.AppendText(logDirectory + 
-                    now.ToString("yy-MM-dd-HH") + ".log"));
-                logFileStamp = stamp;
+                logWriter.WriteLine(message);
+                logWriter.Flush();
             }
-            logWriter.WriteLine(message);
-            logWriter.Flush();
         }
         private void SendChangedFiles(MercatorClientServer.ClientInfo client, string header, DataSet request) {
             DataTable files = new DataTable();
@@ -552,7 +555,7 @@ namespace McdHost {
                     DataRow offsetRow = dataSet.Tables["utcoffset"].Rows.Add(new object[] {TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now)});
                     using (System.IO.MemoryStream stream = new System.IO.MemoryStream()) {
                         dataSet.WriteXml(stream, XmlWriteMode.WriteSchema);
-                        result = stream.GetBuffer();
+                        result = stream.ToArray();
                     }
                 }
                 return result;

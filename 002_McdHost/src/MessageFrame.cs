@@ -5,6 +5,10 @@ namespace McdHost
 {
     internal class MessageFrame
     {
+        /// <summary>
+        /// Largest payload a frame may declare, so that a header alone can't make the server reserve up to 2 GB
+        /// </summary>
+        internal const int MaxPayloadLength = 100 * 1024 * 1024;
         internal int PayloadLength;
         /// <summary>
         /// Client protocol to use when Sending data
@@ -31,7 +35,7 @@ namespace McdHost
             }
             MessageKind = frame[5];
             PayloadLength = BitConverter.ToInt32(frame, 1);
-            if (PayloadLength < 0 || frame.Length - 6 > PayloadLength)
+            if (PayloadLength < 0 || PayloadLength > MaxPayloadLength || frame.Length - 6 > PayloadLength)
             {
                 throw new ArgumentException("Frame payload length is invalid.", "frame");
             }

@@ -19,17 +19,21 @@ namespace McdHost
         /// <param name="timeout">Milliseconds to wait for the connection</param>
         public void SendMessageToPipe(String message, String pipeName, Int32 timeout = 1000)
         {
+            NamedPipeClientStream pipe = null;
             try
             {
 
-                NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.Out, PipeOptions.Asynchronous);
+                pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.Out, PipeOptions.Asynchronous);
                 pipe.Connect(timeout); // wait till connect
 
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(message);
                 IAsyncResult writeResult = pipe.BeginWrite(data, 0, data.Length, new AsyncCallback(OnWriteCompleted), pipe);
             }
             catch
-            { }
+            {
+                if (pipe != null)
+                    pipe.Dispose();
+            }
         }
 
         /// <summary>
@@ -47,7 +51,9 @@ namespace McdHost
                 pipe.Dispose();
             }
             catch
-            { }
+            {
+                ((NamedPipeClientStream)result.AsyncState).Dispose();
+            }
         }
     }
 }
