@@ -208,7 +208,7 @@ namespace McdHost {
                         }
                         else if (remoteMethod == "CRY10" && parameters.Count == 3) {
                             byte[] queryResult = QueryDataSet(parameters[0], parameters[1], parameters[2]);
-                            if (queryResult.Length < 6 || queryResult[0] != 'E' || queryResult[1] != 'R' || queryResult[2] != 'R' || queryResult[3] != 'O' || queryResult[4] != 'R' || queryResult[5] != '=')
+                            if (Encoding.UTF8.GetString(queryResult, 0, Math.Min(queryResult.Length, 6)) != "ERROR=")
                                 replyProtocol = McdProtocolEnum.DataSet;
                             result = queryResult;
                         }
