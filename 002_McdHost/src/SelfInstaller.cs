@@ -23,18 +23,12 @@ namespace SelfInstallerNS
     {
         static readonly string exePath = Assembly.GetExecutingAssembly().Location;
 
-        /// <summary>
-        /// Install.
-        /// </summary>
-        public static void cd4406075dfe143c7dafa09a33c748e13()
+        public static void Install()
         {
             ManagedInstallerClass.InstallHelper(new string[] { exePath });
         }
 
-        /// <summary>
-        /// Uninstall.
-        /// </summary>
-        public static void cddbfeb35ab545cfc301d13694442e695()
+        public static void Uninstall()
         {
             ManagedInstallerClass.InstallHelper(new string[] { "/u", exePath });
         }

@@ -24,13 +24,13 @@ namespace McdHost
                         if (option == "install" || option == "i")
                         {
                             runAsService = false;
-                            SelfInstallerNS.SelfInstaller.cd4406075dfe143c7dafa09a33c748e13();
+                            SelfInstallerNS.SelfInstaller.Install();
                             Console.WriteLine(args[0] + ": " + MercatorTunnel.Api.McdService + " installed.");
                         }
                         else if (option == "uninstall" || option == "u")
                         {
                             runAsService = false;
-                            SelfInstallerNS.SelfInstaller.cddbfeb35ab545cfc301d13694442e695();
+                            SelfInstallerNS.SelfInstaller.Uninstall();
                             Console.WriteLine(args[0] + ": " + MercatorTunnel.Api.McdService + " uninstalled");
                         }
                         else if (option == "help" || option == "h")
