@@ -215,7 +215,7 @@ namespace Tests
             System.Threading.ManualResetEventSlim relayed = new System.Threading.ManualResetEventSlim();
             app::App.MessageListener listener = new app::App.MessageListener();
             listener.MessageReceived += line => { if (line.Contains("{relay CRY1")) relayed.Set(); };
-            listener.Send("Telegraph to native client #" + caller);
+            listener.Start("Telegraph to native client #" + caller);
             using (Client client = new Client(Start().Port))
             {
                 Assert.Equal("", client.Call("CRY4", caller.ToString()));

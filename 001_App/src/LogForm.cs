@@ -21,7 +21,7 @@ namespace App
         #region Window - Methodes
 
         ClientSettings _Settings;
-        MessageListener _Sender;
+        MessageListener _Listener;
         Socket _ServerSocket;
 
         string _ShareCode;
@@ -98,11 +98,11 @@ namespace App
 
             try
             {
-                _Sender = new MessageListener();
+                _Listener = new MessageListener();
 
-                _Sender.MessageReceived += HandleReceivedMessage;
+                _Listener.MessageReceived += HandleReceivedMessage;
 
-                _Sender.Send(Strings.Get(2666) + Handle.ToString());
+                _Listener.Start(Strings.Get(2666) + Handle.ToString());
 
                 HandleReceivedMessage(string.Format(
                     Localizer.Translate(Strings.Get(837)),
@@ -248,7 +248,7 @@ namespace App
         /// </summary>
         void InitializeComponent()
         {
-            System.ComponentModel.ComponentResourceManager Messages = new System.ComponentModel.ComponentResourceManager(typeof(LogForm));
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(LogForm));
 
             // 
             // Meldungen
@@ -273,7 +273,7 @@ namespace App
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(885, 456);
             this.Controls.Add(this.m_TbDbg);
-            this.Icon = (System.Drawing.Icon)Messages.GetObject(Strings.Get(2892));
+            this.Icon = (System.Drawing.Icon)resources.GetObject(Strings.Get(2892));
             this.MinimumSize = new System.Drawing.Size(300, 200);
             this.Name = Strings.Get(2913);
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;

@@ -18,7 +18,7 @@ namespace App
         /// Starts listening on the named pipe, connection after connection. Throws when the pipe
         /// can't be made.
         /// </summary>
-        public void Send(string pipeName)
+        public void Start(string pipeName)
         {
             NamedPipeServerStream first = new NamedPipeServerStream(pipeName, PipeDirection.In, 2);
             Thread thread = new Thread(() => Listen(pipeName, first));
