@@ -67,7 +67,7 @@ namespace App
 
             string szFullServer = "127.0.0.1:" + port.ToString();
 
-            IPEndPoint serverEP = new IPEndPoint(IPAddress.Parse("127.0.0.1"), port);
+            IPEndPoint serverEP = new IPEndPoint(IPAddress.Loopback, port);
 
             _ServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -77,7 +77,7 @@ namespace App
 
                 byte[] data = CreateIpcMessage(Strings.Get(2643));
 
-                int iSendResult = _ServerSocket.Send(data);
+                _ServerSocket.Send(data);
 
                 HandleReceivedMessage(string.Format(
                     Localizer.Translate(Strings.Get(735)),
@@ -144,7 +144,7 @@ namespace App
 
             data[0] = 1;
 
-            data[5] = (byte)'\0';
+            data[5] = 0;
 
             Array.Copy(BitConverter.GetBytes(content.Length), 0, data, 1, 4);
 
@@ -209,7 +209,7 @@ namespace App
                 {
                     byte[] data = CreateIpcMessage(Strings.Get(2696));
 
-                    int iSendResult = this._ServerSocket.Send(data);
+                    this._ServerSocket.Send(data);
 
                     this._ServerSocket.Disconnect(false);
                     this._ServerSocket.Dispose();

@@ -242,7 +242,7 @@ namespace McdHost {
                     DataSet requestSet = new DataSet();
                     using (System.IO.MemoryStream stream = new System.IO.MemoryStream(MercatorApi.Api.DecompressBytesToBytes(frame.Payload)))
                     try {
-                        XmlReadMode readMode = requestSet.ReadXml(stream);
+                        requestSet.ReadXml(stream);
                     }
                     catch (Exception ex) {
                         SendReply(client, McdProtocolEnum.Base64Envelope, MercatorApi.Api.StringToBytes("Error Parsing DataSet: " + ex.Message, Encoding.UTF8));
@@ -292,14 +292,9 @@ namespace McdHost {
             }
         }
         private void SendDataSet(MercatorClientServer.ClientInfo client, DataSet dataSet) {
-            var stream = new System.IO.MemoryStream();
-            try {
+            using (var stream = new System.IO.MemoryStream()) {
                 dataSet.WriteXml(stream, XmlWriteMode.WriteSchema);
                 SendReply(client, McdProtocolEnum.DataSet, stream.ToArray());
-            }
-            finally {
-                if (stream != null)
-                    stream.Dispose();
             }
         }
         private void SendReply(MercatorClientServer.ClientInfo client, McdProtocolEnum protocol, byte[] payload) {
@@ -340,7 +335,7 @@ namespace McdHost {
                     }
                     catch {
                         object removedValue;
-                        Boolean removed = ServiceConfig.Callers.TryRemove(caller, out removedValue);
+                        ServiceConfig.Callers.TryRemove(caller, out removedValue);
                     }
                 }
             }
@@ -352,17 +347,15 @@ namespace McdHost {
         }
         private void WriteLogLine(string message) {
             if(string.IsNullOrEmpty(logDirectory)) return;
-            string stamp ;
             DateTime now = DateTime.Now;
-            stamp = now.ToString("yy-MM-dd-HH");
+            string stamp = now.ToString("yy-MM-dd-HH");
             lock (logLock) {
                 if (logFileStamp != stamp) {
                     if (logWriter != null) {
                         logWriter.Close();
                         logWriter.Dispose();
                     }
-                    logWriter = TextWriter.Synchronized(System.IO.File.AppendText(logDirectory + 
-                        now.ToString("yy-MM-dd-HH") + ".log"));
+                    logWriter = TextWriter.Synchronized(System.IO.File.AppendText(logDirectory + stamp + ".log"));
                     logFileStamp = stamp;
                 }
                 logWriter.WriteLine(message);
@@ -371,8 +364,8 @@ namespace McdHost {
         }
         private void SendChangedFiles(MercatorClientServer.ClientInfo client, string header, DataSet request) {
             DataTable files = new DataTable();
-            DataColumn fileName = files.Columns.Add("filename", typeof(string));
-            DataColumn fileBlob = files.Columns.Add("fileblob", typeof(byte[]));
+            files.Columns.Add("filename", typeof(string));
+            files.Columns.Add("fileblob", typeof(byte[]));
             DataSet response = new DataSet("Files");
             response.Tables.Add(files);
             DataTable serverFiles = MercatorApi.Api.DirectoryContentSha1(header.Substring(21));
@@ -381,7 +374,7 @@ namespace McdHost {
             foreach (DataRow row in serverFiles.Rows) {
                 if (request.Tables[0].Select(String.Format("filename='{0}' and sha1checksum='{1}'", MercatorApi.Api.UnquoteSql(row["filename"].ToString()), row["sha1checksum"])).Length == 0) {
                     try {
-                        DataRow fileRow = files.Rows.Add(new object[] {row["filename"], System.IO.File.ReadAllBytes(row["filename"].ToString())});
+                        files.Rows.Add(new object[] {row["filename"], System.IO.File.ReadAllBytes(row["filename"].ToString())});
                     }
                     catch (Exception ex) {
                         SendReply(client, McdProtocolEnum.Base64Envelope, MercatorApi.Api.StringToBytes("UNABLE TO READ SPECIFIED FILE ON SERVER: " +
@@ -394,10 +387,10 @@ namespace McdHost {
         }
         private void SaveReceivedFiles(MercatorClientServer.ClientInfo client, string header, DataSet request) {
             DataTable statusTable = new DataTable("Status");
-            DataColumn statusColumn = statusTable.Columns.Add("Status", typeof(string));
+            statusTable.Columns.Add("Status", typeof(string));
             DataSet response = new DataSet("Files");
             response.Tables.Add(statusTable);
-            DataRow statusRow = response.Tables[0].Rows.Add("UNSET");
+            response.Tables[0].Rows.Add("UNSET");
             string target = header.Substring(11);
             foreach (DataRow row in request.Tables[0].Rows) {
                 string fileName = row["filename"].ToString();
@@ -416,10 +409,10 @@ namespace McdHost {
         }
         private void ImportTables(MercatorClientServer.ClientInfo client, string header, DataSet request) {
             DataTable statusTable = new DataTable("Status");
-            DataColumn statusColumn = statusTable.Columns.Add("Status", typeof(string));
+            statusTable.Columns.Add("Status", typeof(string));
             DataSet response = new DataSet("Files");
             response.Tables.Add(statusTable);
-            DataRow statusRow = response.Tables[0].Rows.Add("UNSET");
+            response.Tables[0].Rows.Add("UNSET");
             TimeSpan offset = new TimeSpan();
             if (request.Tables["Header"].Columns.Contains("utcoffset")) {
                 TimeSpan localOffset = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now);
@@ -552,7 +545,7 @@ namespace McdHost {
                     } 
                     dataSet.Tables.Add(new DataTable("utcoffset"));
                     dataSet.Tables["utcoffset"].Columns.Add("utcoffset", typeof(TimeSpan));
-                    DataRow offsetRow = dataSet.Tables["utcoffset"].Rows.Add(new object[] {TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now)});
+                    dataSet.Tables["utcoffset"].Rows.Add(new object[] {TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now)});
                     using (System.IO.MemoryStream stream = new System.IO.MemoryStream()) {
                         dataSet.WriteXml(stream, XmlWriteMode.WriteSchema);
                         result = stream.ToArray();
@@ -597,10 +590,10 @@ namespace McdHost {
         }
         private void ImportPages(MercatorClientServer.ClientInfo client, string header, DataSet request) {
             DataTable statusTable = new DataTable("Status");
-            DataColumn statusColumn = statusTable.Columns.Add("Status", typeof(string));
+            statusTable.Columns.Add("Status", typeof(string));
             DataSet response = new DataSet("Files");
             response.Tables.Add(statusTable);
-            DataRow statusRow = response.Tables[0].Rows.Add("UNSET");
+            response.Tables[0].Rows.Add("UNSET");
             using (var connection = new MercatorApi.MercatorSqlConnection(ServiceConfig.ConnectString)) {
                 if (connection.Connection == null) {
                     response.Tables[0].Rows[0][0] = "Open local DMBS error: " + MercatorApi.Api.LastError;
@@ -655,14 +648,13 @@ namespace McdHost {
         private void AddCaller(IntPtr caller) {
             Log("Telegraph to native client #",
             "Add caller IntPtr " + caller.ToString());
-            Boolean added;
-            added = ServiceConfig.Callers.TryAdd(caller, null);
+            ServiceConfig.Callers.TryAdd(caller, null);
         }
         private void RemoveCaller(IntPtr caller) {
             Log("Telegraph to native client #",
             "cancel caller IntPtr " + caller.ToString());
             object removedValue;
-            Boolean removed = ServiceConfig.Callers.TryRemove(caller, out removedValue);
+            ServiceConfig.Callers.TryRemove(caller, out removedValue);
         }
     }
 }

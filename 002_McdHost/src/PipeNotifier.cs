@@ -27,7 +27,7 @@ namespace McdHost
                 pipe.Connect(timeout); // wait till connect
 
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(message);
-                IAsyncResult writeResult = pipe.BeginWrite(data, 0, data.Length, new AsyncCallback(OnWriteCompleted), pipe);
+                pipe.BeginWrite(data, 0, data.Length, new AsyncCallback(OnWriteCompleted), pipe);
             }
             catch
             {
